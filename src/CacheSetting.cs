@@ -1,0 +1,28 @@
+namespace Obrotro.GroupPolicy.Accessors
+{
+    /// <summary>
+    /// Specifies if the in-memory policy settings cache will be updated or unbundled.
+    /// </summary>
+    public enum CacheSetting
+    {
+        /// <summary>
+        /// Support for caching depends on the operating system.
+        /// </summary>
+        Automatic,
+        
+        /// <summary>
+        /// Support is enabled and the policy settings will also be loaded upon policy instantiation
+        /// </summary>
+        Preload,
+
+        /// <summary>
+        /// Support is enabled.
+        /// </summary>
+        Yes,
+
+        /// <summary>
+        /// Support is disabled.
+        /// </summary>
+        No
+    }
+}
