@@ -23,6 +23,11 @@ namespace Obrotro.GroupPolicy.Accessors
         /// <summary>
         /// Support is disabled.
         /// </summary>
-        No
+        No,
+
+        /// <summary>
+        /// Nothing is preloaded, no listener starts, and each lookup reads the registry.
+        /// </summary>
+        Monitor
     }
 }

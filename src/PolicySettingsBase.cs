@@ -88,11 +88,11 @@ namespace Obrotro.GroupPolicy.Accessors
             // User-based means no explicit session and at least one setting under
             // Software\Policies, which the default base path already is.
             var isUserBased = ExplicitSession == null && _attributes.Values.Any(a => a.BasePath.StartsWith(@"Software\Policies", StringComparison.OrdinalIgnoreCase));
-            if (Locking == LockSetting.Default)
+            if (Locking == LockSetting.Automatic)
             {
                 Locking = isUserBased ? LockSetting.Yes : LockSetting.No;
             }
-            if (Caching == CacheSetting.Default)
+            if (Caching == CacheSetting.Automatic)
             {
                 // With Monitor, nothing is preloaded, no listener starts, and each lookup reads
                 // the registry.
@@ -220,7 +220,7 @@ namespace Obrotro.GroupPolicy.Accessors
                     return;
                 }
 
-                foreach (var name in DefaultSettings.Keys)
+                foreach (string name in DefaultSettings.Keys)
                 {
                     var attr = _attributes[name];
                     ActualSettings.Set(name, ReadFromRegistry<object>(name, attr, out _), false);
