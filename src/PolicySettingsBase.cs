@@ -712,7 +712,7 @@ namespace Obrotro.GroupPolicy.Accessors
             {
                 Tracer.Accessors.Entry(Accessibility.Public, nameof(PolicySettingAttribute), nameof(ReadFromRegistry));
 
-                Tracer.Accessors.Info("PolicySettingAttribute::ReadFromRegistry: defaultValue = {0}, SessionID= {1}", defaultValue.ToString(), sessionId);
+                Tracer.Accessors.Info("PolicySettingAttribute::ReadFromRegistry: defaultValue = {0}, SessionID= {1}", defaultValue, sessionId);
                 // Lookup order: the policy path gives EnabledGpo, then the local defaults path
                 // gives Local unless suppressed, and otherwise the given default.
                 policyResult = PolicyResult.EnabledGpo;
