@@ -220,7 +220,7 @@ namespace Obrotro.GroupPolicy.Accessors
                     return;
                 }
 
-                foreach (string name in DefaultSettings.Keys)
+                foreach (var name in _attributes.Keys)
                 {
                     var attr = _attributes[name];
                     ActualSettings.Set(name, ReadFromRegistry<object>(name, attr, out _), false);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Win32;
 using Obrotro.GroupPolicy.Accessors;
 using Xunit;
 
@@ -65,6 +66,18 @@ namespace Obrotro.GroupPolicy.Accessors.Tests
             var rc = NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, path, 0, RegistryAccess.QueryValue, out var key);
             key.Dispose();
             return rc == Win32.Success;
+        }
+
+        /// <summary>
+        /// Writes a value as the policy engine or the session host would.
+        /// </summary>
+        internal static void WriteValue(string path, string name, RegistryValueKind kind, byte[] data)
+        {
+            Assert.Equal(Win32.Success, NativeMethods.RegCreateKeyEx(RegistryHandle.LocalMachine, path, 0, null, 0, RegistryAccess.SetValue, IntPtr.Zero, out var key, out _));
+            using (key)
+            {
+                Assert.Equal(Win32.Success, NativeMethods.RegSetValueEx(key, name, 0, kind, data, data.Length));
+            }
         }
 
         [Fact]
@@ -142,11 +155,7 @@ namespace Obrotro.GroupPolicy.Accessors.Tests
             PolicyWriter.SetSetting<ReadSettings>(nameof(ReadSettings.Name), "alpha");
             PolicyWriter.SetSetting<ReadSettings>(nameof(ReadSettings.SessionName), "session");
             PolicyWriter.SetSettingLocalDefault<ReadSettings>(nameof(ReadSettings.Count), 11);
-            NativeMethods.RegCreateKeyEx(RegistryHandle.LocalMachine, @"Software\Policies\Obrotro\Tests", 0, null, 0, RegistryAccess.SetValue, IntPtr.Zero, out var key, out _);
-            using (key)
-            {
-                NativeMethods.RegSetValueEx(key, "Keep", 0, Microsoft.Win32.RegistryValueKind.DWord, new byte[4], 4);
-            }
+            WriteValue(@"Software\Policies\Obrotro\Tests", "Keep", RegistryValueKind.DWord, new byte[4]);
 
             PolicyWriter.CleanRegistry<ReadSettings>();
 
