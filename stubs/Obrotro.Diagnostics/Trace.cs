@@ -16,11 +16,11 @@ namespace Obrotro.Diagnostics
             Push
         }
 
-        private readonly Type _traceModuleType;
-
+        /// <summary>
+        /// Every module writes to the same System.Diagnostics.Trace, so the module type is not kept.
+        /// </summary>
         public Trace(Type traceModuleType)
         {
-            _traceModuleType = traceModuleType;
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace Obrotro.GroupPolicy.Accessors
 
         private static RegistryHandle Open(Key key)
         {
-            var value = new IntPtr(Interlocked.Increment(ref _nextHandle));
+            var value = new IntPtr(++_nextHandle);
             Handles[value] = key;
             return new KeyHandle(value);
         }

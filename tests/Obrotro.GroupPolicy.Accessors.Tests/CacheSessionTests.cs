@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Win32;
 using Obrotro.GroupPolicy.Accessors;
 using Xunit;
@@ -108,7 +107,9 @@ namespace Obrotro.GroupPolicy.Accessors.Tests
             Assert.Equal(new[] { "Theme" }, SignalUntilCompleted(UserEvents, completed));
             Assert.Equal("dark", settings.Theme);
 
-            Assert.True(Task.Run(settings.Dispose).Wait(TimeSpan.FromSeconds(10)), "the listener did not end");
+            var dispose = new Thread(settings.Dispose);
+            dispose.Start();
+            Assert.True(dispose.Join(TimeSpan.FromSeconds(10)), "the listener did not end");
         }
 
         /// <summary>
@@ -145,11 +146,13 @@ namespace Obrotro.GroupPolicy.Accessors.Tests
             engine.Start();
             held.Wait();
 
-            var read = Task.Run(() => settings.Name);
-            Assert.False(read.Wait(TimeSpan.FromMilliseconds(300)), "the read did not wait for the policy section");
+            string name = null;
+            var read = new Thread(() => name = settings.Name);
+            read.Start();
+            Assert.False(read.Join(TimeSpan.FromMilliseconds(300)), "the read did not wait for the policy section");
             write.Set();
-            Assert.True(read.Wait(TimeSpan.FromSeconds(10)));
-            Assert.Equal("new", read.Result);
+            Assert.True(read.Join(TimeSpan.FromSeconds(10)));
+            Assert.Equal("new", name);
             engine.Join();
         }
 
