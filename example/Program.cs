@@ -43,14 +43,15 @@ namespace Example
 
         private static void Print(ExampleSettings settings)
         {
-            settings.FindSettingWithResult<string>(nameof(ExampleSettings.Greeting), out var greeting);
-            settings.FindSettingWithResult<int>(nameof(ExampleSettings.Retries), out var retries);
-            settings.FindSettingWithResult<int>(nameof(ExampleSettings.Verbose), out var verbose);
-            settings.FindSettingWithResult<string>(nameof(ExampleSettings.Theme), out var theme);
-            Console.WriteLine($"  Greeting = {settings.Greeting} ({greeting})");
-            Console.WriteLine($"  Retries  = {settings.Retries} ({retries})");
-            Console.WriteLine($"  Verbose  = {settings.Verbose} ({verbose})");
-            Console.WriteLine($"  Theme    = {settings.Theme} ({theme})");
+            // Each setting is read once, so the value and its PolicyResult come from the same read.
+            var greeting = settings.FindSettingWithResult<string>(nameof(ExampleSettings.Greeting), out var greetingResult);
+            var retries = settings.FindSettingWithResult<int>(nameof(ExampleSettings.Retries), out var retriesResult);
+            var verbose = settings.FindSettingWithResult<int>(nameof(ExampleSettings.Verbose), out var verboseResult) != 0;
+            var theme = settings.FindSettingWithResult<string>(nameof(ExampleSettings.Theme), out var themeResult);
+            Console.WriteLine($"  Greeting = {greeting} ({greetingResult})");
+            Console.WriteLine($"  Retries  = {retries} ({retriesResult})");
+            Console.WriteLine($"  Verbose  = {verbose} ({verboseResult})");
+            Console.WriteLine($"  Theme    = {theme} ({themeResult})");
         }
     }
 }
