@@ -104,7 +104,8 @@ namespace Obrotro.GroupPolicy.Accessors
             {
                 // Collects names raised by the bag so OnSettingsChanged can report them as one
                 // batch.
-                PropertyChanged += (sender, args) => _changedProperties.Add(args.PropertyName);
+                // The list is locked, as a caller's reread may run beside the update thread's.
+                PropertyChanged += (sender, args) => { lock (_changedProperties) _changedProperties.Add(args.PropertyName); };
             }
         }
 
@@ -511,17 +512,20 @@ namespace Obrotro.GroupPolicy.Accessors
 
         private void OnSettingsChanged()
         {
-            // No event is raised when nothing changed.
-            if (_changedProperties.Count == 0)
+            lock (_changedProperties)
             {
-                return;
+                // No event is raised when nothing changed.
+                if (_changedProperties.Count == 0)
+                {
+                    return;
+                }
+                // The list is copied, so clearing it below does not empty what subscribers received.
+                PropertyChangeCompleted?.Invoke(this, new PropertyChangeCompletedEventArgs
+                {
+                    PropertiesChanged = new List<string>(_changedProperties)
+                });
+                _changedProperties.Clear();
             }
-            // The list is copied, so clearing it below does not empty what subscribers received.
-            PropertyChangeCompleted?.Invoke(this, new PropertyChangeCompletedEventArgs
-            {
-                PropertiesChanged = new List<string>(_changedProperties)
-            });
-            _changedProperties.Clear();
         }
         #region IDisposable
 
@@ -539,7 +543,14 @@ namespace Obrotro.GroupPolicy.Accessors
             _disposed = true;
             if (disposing)
             {
-                _exitHandle?.Set();
+                try
+                {
+                    _exitHandle?.Set();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The update thread has already ended and closed the handle.
+                }
                 // Wait for the update thread to close its handles before returning. The finalizer
                 // path skips this.
                 _updateThread?.Join();

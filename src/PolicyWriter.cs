@@ -418,7 +418,7 @@ namespace Obrotro.GroupPolicy.Accessors
                 if (prop.PropertyType == typeof(string))
                 {
                     dataType = RegistryValueKind.String;
-                    sz = Encoding.Unicode.GetBytes((string) value);
+                    sz = Encoding.Unicode.GetBytes((string) value + "\0");
                 }
                 else if (typeof(System.Collections.Generic.IEnumerable<string>).IsAssignableFrom(prop.PropertyType))
                 {

@@ -70,9 +70,8 @@ namespace Obrotro.GroupPolicy.Accessors
         {
             // A missing entry and a null entry are treated alike.
             if (existing == null) return (value == null);
-            // A null value is reported as equal to any stored value, so setting null never
-            // replaces an existing entry or raises an event.
-            if (value == null) return true;
+            // A null value differs from any stored value, so setting null clears the entry.
+            if (value == null) return false;
 
             if (existing is IEnumerable<string> es)
             {

@@ -57,12 +57,12 @@ namespace Obrotro.GroupPolicy.Accessors
 
         public void Info(string format, params object[] args)
         {
-            TraceHelper.Log(Trace.Category.Warning, Severity.Critical, format, args);
+            TraceHelper.Log(Trace.Category.Info, Severity.Informational, format, args);
         }
 
         public void Info(Severity severity, string format, params object[] args)
         {
-            TraceHelper.Log(Trace.Category.Warning, severity, format, args);
+            TraceHelper.Log(Trace.Category.Info, severity, format, args);
         }
 
         public void Entry (Accessibility type, string className, string methodName)
@@ -96,7 +96,8 @@ namespace Obrotro.GroupPolicy.Accessors
         {
             #region Fields
 
-            private readonly System.Text.StringBuilder _stringBuilder = new System.Text.StringBuilder(128);
+            [ThreadStatic]
+            private static System.Text.StringBuilder _stringBuilder;
             [ThreadStatic]
             private static int _indentLevel;
             private const int IndentSize = 2;
@@ -138,7 +139,9 @@ namespace Obrotro.GroupPolicy.Accessors
                     return;
                 }
 
-                // Optimize by avoiding per invocation of StringBuilder constructor and finalizer
+                // Optimize by avoiding per invocation of StringBuilder constructor and finalizer;
+                // each thread keeps its own builder, as the tracer is shared.
+                _stringBuilder ??= new System.Text.StringBuilder(128);
                 _stringBuilder.Length = 0;
 
                 // Builds a line such as "    (Worker) Cls.Method(args)". The indent comes first,

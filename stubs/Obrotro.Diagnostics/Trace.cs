@@ -13,6 +13,7 @@ namespace Obrotro.Diagnostics
         {
             Error,
             Warning,
+            Info,
             Push
         }
 

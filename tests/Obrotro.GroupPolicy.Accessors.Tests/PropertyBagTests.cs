@@ -27,6 +27,11 @@ namespace Obrotro.GroupPolicy.Accessors.Tests
             Assert.False(bag.ContainsKey("Missing"));
             Assert.Equal(2, bag.Keys.Count);
             Assert.Equal(new[] { (owner, "Count"), (owner, "Names"), (owner, "Count") }, raised);
+
+            // Setting null clears a held value.
+            bag.Set<string[]>("Names", null);
+            Assert.Null(bag.Get<string[]>("Names"));
+            Assert.Equal((owner, "Names"), raised[^1]);
         }
     }
 }

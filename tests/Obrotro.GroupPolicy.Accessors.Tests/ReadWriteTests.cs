@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
 using Microsoft.Win32;
 using Obrotro.GroupPolicy.Accessors;
 using Xunit;
@@ -93,6 +96,15 @@ namespace Obrotro.GroupPolicy.Accessors.Tests
             PolicyWriter.SetSetting(typeof(ReadSettings), Process.GetCurrentProcess().SessionId, nameof(ReadSettings.UserCount), 9);
 
             Assert.Equal(("alpha", PolicyResult.EnabledGpo), Read<string>(settings, nameof(ReadSettings.Name)));
+            // A REG_SZ value is stored with its terminating null, as native readers expect.
+            NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, @"Software\Policies\Obrotro\Tests\Read", 0, RegistryAccess.QueryValue, out var key);
+            var data = new byte[64];
+            var size = (uint)data.Length;
+            using (key)
+            {
+                Assert.Equal(Win32.Success, NativeMethods.RegQueryValueEx(key, "Name", IntPtr.Zero, out _, data, ref size));
+            }
+            Assert.Equal(Encoding.Unicode.GetBytes("alpha\0"), data[..(int)size]);
             Assert.Equal((42, PolicyResult.EnabledGpo), Read<int>(settings, nameof(ReadSettings.Count)));
             Assert.Equal((0, PolicyResult.EnabledGpo), Read<int>(settings, nameof(ReadSettings.Enabled)));
             Assert.False(settings.Enabled);
@@ -133,7 +145,37 @@ namespace Obrotro.GroupPolicy.Accessors.Tests
             }
 
             Assert.Contains("Error: GroupPolicy.Accessors: Error reading: Count System.InvalidCastException", log.ToString());
+            Assert.Contains("Info: PolicySettingsBase::PolicyLock Phase.Machine, got lock", log.ToString());
             Assert.Throws<InvalidCastException>(() => settings.FindSettingWithResult<int>(nameof(ReadSettings.StrictCount), out _));
+        }
+
+        [Fact]
+        public void EntryAndExitLinesTracedFromTwoThreadsStayWhole()
+        {
+            var log = new StringWriter();
+            var listener = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(listener);
+            var threads = Enumerable.Range(0, 2).Select(_ => new Thread(() =>
+            {
+                for (var i = 0; i < 2000; i++)
+                {
+                    Tracer.Accessors.Entry(Accessibility.Public, "Cls", "Method", "{0}", i);
+                    Tracer.Accessors.Exit(Accessibility.Public, "Cls", "Method", "{0}", i);
+                }
+            })).ToList();
+            try
+            {
+                threads.ForEach(thread => thread.Start());
+                threads.ForEach(thread => thread.Join());
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
+
+            var lines = log.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(8000, lines.Length);
+            Assert.All(lines, line => Assert.Matches(@"^Push: ( {2})?\(\d+\) Cls\.Method\(\d+\)$", line));
         }
 
         [Fact]
