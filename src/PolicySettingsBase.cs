@@ -163,8 +163,8 @@ namespace Obrotro.GroupPolicy.Accessors
 			{
 				if ((ExplicitSession != null))
 				{
-					var SessionFind = ReadSessionKeyFromSessionId(ExplicitSession.Value);
-					if (SessionFind != ExplicitSessionKey)
+					var sessionKey = ReadSessionKeyFromSessionId(ExplicitSession.Value);
+					if (sessionKey != ExplicitSessionKey)
 					{
 						throw new InvalidOperationException("The Session is no longer valid");
 					}
@@ -258,7 +258,7 @@ namespace Obrotro.GroupPolicy.Accessors
                 throw new ArgumentNullException(nameof(sessionKey));
             }
 
-            var o = new byte[4];
+            var data = new byte[4];
 
             var rc = NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, CtxSessionKey, 0, RegistryAccess.QueryValue | RegistryAccess.Wow6464Key, out var key);
             if (rc == Win32.AccessDenied)
@@ -276,7 +276,7 @@ namespace Obrotro.GroupPolicy.Accessors
                 uint arraySize = 4; // Need an integer
                 // The value is named by the session key in braced form, and its first 4 bytes are
                 // read back as the Int32 session id.
-                rc = NativeMethods.RegQueryValueEx(key, sessionKey.ToString("B"), IntPtr.Zero, out var type, o, ref arraySize);
+                rc = NativeMethods.RegQueryValueEx(key, sessionKey.ToString("B"), IntPtr.Zero, out var type, data, ref arraySize);
                 switch (rc)
                 {
                     case 0: break;
@@ -284,7 +284,7 @@ namespace Obrotro.GroupPolicy.Accessors
                     case Win32.AccessDenied: throw new UnauthorizedAccessException();
                 }
 
-                var sessionId = BitConverter.ToInt32(o, 0);
+                var sessionId = BitConverter.ToInt32(data, 0);
                 return sessionId;
             }
         }
@@ -305,11 +305,11 @@ namespace Obrotro.GroupPolicy.Accessors
 
             using (key)
             {
-                Guid o = Guid.Empty;
+                Guid sessionKey = Guid.Empty;
 
                 // The buffer holds a braced GUID string in UTF-16: 38 characters × 2 bytes = 76,
                 // plus 2 bytes for the terminator, so 78 bytes.
-                uint arraySize =  (uint)((o.ToString("B").Length * 2) + 2); // is actually a string, so it needs to count the second byte as the end of a string.
+                uint arraySize =  (uint)((sessionKey.ToString("B").Length * 2) + 2); // is actually a string, so it needs to count the second byte as the end of a string.
                 byte[] data = new byte[arraySize];
                 rc = NativeMethods.RegQueryValueEx(key, "CtxSessionKey", IntPtr.Zero, out var type, data, ref arraySize);
                 switch (rc)
@@ -321,9 +321,9 @@ namespace Obrotro.GroupPolicy.Accessors
 
                 // Decode the UTF-16 text and drop the trailing terminator before parsing, or the
                 // Guid constructor rejects the string.
-                o = new Guid(Encoding.Unicode.GetString(data).TrimEnd('\0'));
+                sessionKey = new Guid(Encoding.Unicode.GetString(data).TrimEnd('\0'));
 
-                return o;
+                return sessionKey;
             }
         }
 

@@ -414,11 +414,11 @@ namespace Obrotro.GroupPolicy.Accessors
             using (key)
             {
                 RegistryValueKind dataType;
-                byte[] sz;
+                byte[] data;
                 if (prop.PropertyType == typeof(string))
                 {
                     dataType = RegistryValueKind.String;
-                    sz = Encoding.Unicode.GetBytes((string) value + "\0");
+                    data = Encoding.Unicode.GetBytes((string) value + "\0");
                 }
                 else if (typeof(System.Collections.Generic.IEnumerable<string>).IsAssignableFrom(prop.PropertyType))
                 {
@@ -426,22 +426,22 @@ namespace Obrotro.GroupPolicy.Accessors
                     dataType = RegistryValueKind.MultiString;
                     // For example, {"a","b"} becomes "a\0b\0\0", which is 5 UTF-16 chars or 10
                     // bytes. An empty collection becomes "\0\0", which is 4 bytes.
-                    sz = Encoding.Unicode.GetBytes(string.Join("\0", ((System.Collections.Generic.IEnumerable<string>)value).ToArray()) + "\0\0");
+                    data = Encoding.Unicode.GetBytes(string.Join("\0", ((System.Collections.Generic.IEnumerable<string>)value).ToArray()) + "\0\0");
                 }
                 else if (prop.PropertyType == typeof(bool))
                 {
                     dataType = RegistryValueKind.DWord;
                     // Booleans are stored as DWORD 1 or 0.
-                    sz = BitConverter.GetBytes((bool) value ? 1 : 0);
+                    data = BitConverter.GetBytes((bool) value ? 1 : 0);
                 }
                 else
                 {
                     dataType = RegistryValueKind.DWord;
                     // Any other property type must be boxed as int here.
-                    sz = BitConverter.GetBytes((int) value);
+                    data = BitConverter.GetBytes((int) value);
                 }
 
-                rc = NativeMethods.RegSetValueEx(key, valueName, 0, dataType, sz, sz.Length);
+                rc = NativeMethods.RegSetValueEx(key, valueName, 0, dataType, data, data.Length);
                 if (rc != 0)
                 {
                     throw new IOException("RegSetValueEx error: " + rc);
