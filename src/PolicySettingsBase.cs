@@ -161,7 +161,7 @@ namespace Obrotro.GroupPolicy.Accessors
 			// differs from the one given, the id no longer belongs to that session.
 			if (ExplicitSessionKey != Guid.Empty)
 			{
-				if ((ExplicitSession != null))
+				if (ExplicitSession != null)
 				{
 					var sessionKey = ReadSessionKeyFromSessionId(ExplicitSession.Value);
 					if (sessionKey != ExplicitSessionKey)
@@ -279,8 +279,8 @@ namespace Obrotro.GroupPolicy.Accessors
                 rc = NativeMethods.RegQueryValueEx(key, sessionKey.ToString("B"), IntPtr.Zero, out var type, data, ref arraySize);
                 switch (rc)
                 {
-                    case 0: break;
-                    case 2: throw new ArgumentException("Could not find value " + sessionKey.ToString("B"), nameof(sessionKey));
+                    case Win32.Success: break;
+                    case Win32.FileNotFound: throw new ArgumentException("Could not find value " + sessionKey.ToString("B"), nameof(sessionKey));
                     case Win32.AccessDenied: throw new UnauthorizedAccessException();
                 }
 
@@ -314,8 +314,8 @@ namespace Obrotro.GroupPolicy.Accessors
                 rc = NativeMethods.RegQueryValueEx(key, "CtxSessionKey", IntPtr.Zero, out var type, data, ref arraySize);
                 switch (rc)
                 {
-                    case 0: break;
-                    case 2: throw new InvalidOperationException("Could not find value CtxSessionKey");
+                    case Win32.Success: break;
+                    case Win32.FileNotFound: throw new InvalidOperationException("Could not find value CtxSessionKey");
                     case Win32.AccessDenied: throw new UnauthorizedAccessException();
                 }
 
@@ -496,10 +496,10 @@ namespace Obrotro.GroupPolicy.Accessors
             // This watches value changes on this key only, not its subkeys, and signals the event
             // asynchronously instead of blocking.
             var result = NativeMethods.RegNotifyChangeKeyValue(hKey, false, NotifyFilter.ChangeLastSet, handle.SafeWaitHandle, true);
-            if (result != 0)
+            if (result != Win32.Success)
             {
-                Tracer.Accessors.Error("Failed to register for policy updates {0}", (int)result);
-                throw new COMException("Failed to register for policy updates", (int)result);
+                Tracer.Accessors.Error("Failed to register for policy updates {0}", result);
+                throw new COMException("Failed to register for policy updates", result);
             }
             return handle;
         }
@@ -652,7 +652,7 @@ namespace Obrotro.GroupPolicy.Accessors
         };
 
         [AttributeUsage(AttributeTargets.Property)]
-        protected internal sealed class PolicySettingAttribute(): System.Attribute
+        protected internal sealed class PolicySettingAttribute : System.Attribute
         {
             /// <summary>
             /// This is the process's own session, used only by the parameterless FullPath.

@@ -209,12 +209,12 @@ namespace Obrotro.GroupPolicy.Accessors
         {
             int rc = NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, path, 0, RegistryAccess.QueryValue | RegistryAccess.SetValue | RegistryAccess.EnumerateSubKey | RegistryAccess.Wow6464Key, out var key);
             // A missing key means there is nothing to delete.
-            if (rc != 0) return;
+            if (rc != Win32.Success) return;
             try
             {
                 rc = NativeMethods.RegDeleteValue(key, valueName);
                 // If the value could not be deleted, the key is left as it is.
-                if (rc != 0) return;
+                if (rc != Win32.Success) return;
 
                 while (!HasChildren(key))
                 {
@@ -228,7 +228,7 @@ namespace Obrotro.GroupPolicy.Accessors
                     // Drops the last path component, so A\B\C becomes A\B.
                     path = String.Join(@"\", keyNames, 0, keyNames.Length - 1);
                     rc = NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, path, 0, RegistryAccess.QueryValue | RegistryAccess.SetValue | RegistryAccess.EnumerateSubKey | RegistryAccess.Wow6464Key, out key);
-                    if (rc != 0) return;
+                    if (rc != Win32.Success) return;
 
                     try
                     {
@@ -240,7 +240,7 @@ namespace Obrotro.GroupPolicy.Accessors
                         // no view flag.
                         rc = NativeMethods.RegDeleteKey(key, keyNames.Last());
                     }
-                    if (rc != 0) return;
+                    if (rc != Win32.Success) return;
                 }
             }
             finally
@@ -260,7 +260,7 @@ namespace Obrotro.GroupPolicy.Accessors
         {
             uint classNameLength = 0;
             int rc = NativeMethods.RegQueryInfoKey(key, out StringBuilder _, ref classNameLength, IntPtr.Zero, out uint subKeyCount, out uint _, out uint _, out uint valueCount, out uint _, out uint _, out uint _, IntPtr.Zero);
-            if (rc != 0)
+            if (rc != Win32.Success)
             {
                 throw new IOException("RegQueryInfoKey error: " + rc);
             }
@@ -296,12 +296,12 @@ namespace Obrotro.GroupPolicy.Accessors
             int rc = NativeMethods.RegCreateKeyEx(RegistryHandle.LocalMachine, CtxSessionKey, 0, null, 0, 
                                                   RegistryAccess.SetValue | RegistryAccess.Wow6464Key,
                                                   IntPtr.Zero, out RegistryHandle key, out var _);
-            if (rc != 0 || key.IsInvalid)
+            if (rc != Win32.Success || key.IsInvalid)
             {
                 rc = NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, CtxSessionKey, 0, 
                                                 RegistryAccess.SetValue | RegistryAccess.Wow6464Key, 
                                                 out key);
-                if (rc != 0 || key.IsInvalid)
+                if (rc != Win32.Success || key.IsInvalid)
                 {
                     throw new IOException($"RegOpenKeyEx error: {rc}, sessionId = {sessionId}");
                 }
@@ -315,7 +315,7 @@ namespace Obrotro.GroupPolicy.Accessors
                 // The "B" format gives the braced form {xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx}.
                 // DeleteSessionKey must use the same format.
                 rc = NativeMethods.RegSetValueEx(key, sessionKey.ToString("B"), 0, RegistryValueKind.DWord, sessionData, sessionData.Length);
-                if (rc != 0)
+                if (rc != Win32.Success)
                 {
                     throw new IOException("RegSetValueEx error: " + rc);
                 }
@@ -333,11 +333,11 @@ namespace Obrotro.GroupPolicy.Accessors
                 throw new ArgumentNullException(nameof(sessionKey));
             }
 
-            // A return of 5 becomes UnauthorizedAccessException. Any other failure is caught by
+            // An AccessDenied return becomes UnauthorizedAccessException. Any other failure is caught by
             // the invalid-handle check below.
             if (NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, CtxSessionKey, 0, 
                                            RegistryAccess.SetValue | RegistryAccess.Wow6464Key, 
-                                           out RegistryHandle key) == 5)
+                                           out RegistryHandle key) == Win32.AccessDenied)
             {
                 throw new UnauthorizedAccessException();
             }
@@ -400,12 +400,12 @@ namespace Obrotro.GroupPolicy.Accessors
             int rc = NativeMethods.RegCreateKeyEx(RegistryHandle.LocalMachine, keyPath, 0, null, 0,
                                                   RegistryAccess.SetValue | RegistryAccess.Wow6464Key,
                                                   IntPtr.Zero, out RegistryHandle key, out var _);
-            if (rc != 0 || key.IsInvalid)
+            if (rc != Win32.Success || key.IsInvalid)
             {
                 rc = NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, keyPath, 0,
                                                 RegistryAccess.SetValue | RegistryAccess.Wow6464Key, 
                                                 out key);
-                if (rc != 0 || key.IsInvalid)
+                if (rc != Win32.Success || key.IsInvalid)
                 {
                     throw new IOException($"RegOpenKeyEx error: {rc}, keyPath = {keyPath}, valueName = {valueName}, value = {value}");
                 }
@@ -442,7 +442,7 @@ namespace Obrotro.GroupPolicy.Accessors
                 }
 
                 rc = NativeMethods.RegSetValueEx(key, valueName, 0, dataType, data, data.Length);
-                if (rc != 0)
+                if (rc != Win32.Success)
                 {
                     throw new IOException("RegSetValueEx error: " + rc);
                 }
