@@ -1,7 +1,7 @@
 namespace Obrotro.GroupPolicy.Accessors
 {
     /// <summary>
-    /// Specifies if the in-memory policy settings cache will be updated or unbundled.
+    /// Specifies if the in-memory policy settings cache will be used and updated.
     /// </summary>
     public enum CacheSetting
     {

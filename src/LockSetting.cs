@@ -1,7 +1,7 @@
 namespace Obrotro.GroupPolicy.Accessors
 {
     /// <summary>
-    /// Specifies if the the session OS Windows Registry will be "locked".
+    /// Specifies if the session OS Windows Registry will be "locked".
     /// </summary>
     public enum LockSetting
     {

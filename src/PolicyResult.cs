@@ -31,7 +31,7 @@ namespace Obrotro.GroupPolicy.Accessors
         Default,
 
         /// <summary>
-        /// The settings for the policy were unbundled in a static cache.
+        /// The setting was read from the in-memory cache.
         /// </summary>
         Cache
     }

@@ -246,7 +246,7 @@ namespace Obrotro.GroupPolicy.Accessors
         }
 
         /// <summary>
-        /// This function assumes the the number of bytes of console session ID is at most 
+        /// This function assumes the number of bytes of console session ID is at most 
         /// that of an integer
         /// </summary>
         /// <param name="sessionKey">Session key</param>
